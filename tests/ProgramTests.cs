@@ -47,7 +47,7 @@ namespace MubPack.Tests
             string output = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
             Assert.Equal(0, p.ExitCode);
-            return output.Replace("\r\n", "\n");
+            return output;
         }
 
         private string Read(string name)
