@@ -27,9 +27,10 @@ namespace MubPack
             // 引数の個数を表示
             Console.WriteLine("Num:{0}", args.Count());
             // Anything other than exactly one argument, the list file path, ends the run with only
-            // the count printed.
+            // the count printed, and with exit code 1.
             if (args.Count() != 1)
             {
+                Environment.ExitCode = 1;
                 return;
             }
 
@@ -60,7 +61,7 @@ namespace MubPack
                     if((fi.Length - 44) > 32768)
                     {
                         Console.WriteLine("{0}のサイズが0x8000を超えています。", mubfiles[i]);
-                        Environment.Exit(0);
+                        Environment.Exit(1);
                     }
 
                     // The stored size includes the header. Every later use subtracts
@@ -70,7 +71,7 @@ namespace MubPack
                 else
                 {
                     Console.WriteLine("{0}が存在しません", mubfiles[i]);
-                    Environment.Exit(0);
+                    Environment.Exit(1);
                 }
             }
 
@@ -82,7 +83,8 @@ namespace MubPack
             packs_id.Add(new List<int>());  // 最低でも1つはいる
 
             // Greedy, in list order: a file that would push the running total past 32768 starts a
-            // new pack. Example: 20000 then 15000 gives two packs, and 20000 then 12768 share one.
+            // new pack. The total counts each size as written, an odd length padded to an even one.
+            // Example: 20000 then 15000 gives two packs, and 20000 then 12768 share one.
             // Because packs keep list order, concatenating them gives the list order again. The C
             // tables rely on that to line up with the enum.
             for (int i = 0; i < mubfiles.Count; i++)
@@ -95,7 +97,7 @@ namespace MubPack
                 }
 
                 packs_id[packsindex].Add(i);
-                remine_size += (mubfile_size[i] - 44);
+                remine_size += ((mubfile_size[i] - 44 + 1) / 2 * 2);
             }
 
             for (int j = 0; j < packs_id.Count; j++)
@@ -126,8 +128,8 @@ namespace MubPack
 
                     sw.Write("* このファイルはbintosWavで自動生成しています\n");
                     sw.Write("\t.text\n\n");
-                    // Each bank file starts on a 32768-byte boundary, and its contents are at most
-                    // 32768 data bytes plus odd-byte padding.
+                    // Each bank file starts on a 32768-byte boundary, and its contents, odd-byte
+                    // padding included, are at most 32768 bytes.
                     sw.Write("\t.align  32768\n\n");
 
                     //アセンブルコード生成
@@ -394,7 +396,7 @@ namespace MubPack
             else
             {
                 Console.WriteLine("ファイルが存在しません");
-                Environment.Exit(0);
+                Environment.Exit(1);
             }
         }
 

@@ -30,7 +30,7 @@ namespace MubPack.Tests
             File.WriteAllText(Path.Combine(dir, "list.txt"), string.Join("\n", names) + "\n");
         }
 
-        private string Run(params string[] args)
+        private string Run(int exitCode, params string[] args)
         {
             var psi = new ProcessStartInfo("dotnet")
             {
@@ -46,7 +46,7 @@ namespace MubPack.Tests
             using Process p = Process.Start(psi);
             string output = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
-            Assert.Equal(0, p.ExitCode);
+            Assert.Equal(exitCode, p.ExitCode);
             return output;
         }
 
@@ -68,7 +68,7 @@ namespace MubPack.Tests
             Wav("hat.wav", 15000);
             List("kick.wav", "snare.wav", "hat.wav");
 
-            string output = Run("list.txt");
+            string output = Run(0, "list.txt");
 
             Assert.Equal("Num:1\nkick.wav\nsnare.wav\nhat.wav\nPack 0 : 0:37  1:20000 \nPack 1 : 2:15000 \n", output);
             Assert.Equal(new[] { "mucom88mdz_pcm00.s", "mucom88mdz_pcm01.s" },
@@ -99,7 +99,13 @@ namespace MubPack.Tests
             Wav("full.wav", 32768);
             List("a.wav", "b.wav", "full.wav");
 
-            Assert.EndsWith("Pack 0 : 0:20000  1:12768 \nPack 1 : 2:32768 \n", Run("list.txt"));
+            Assert.EndsWith("Pack 0 : 0:20000  1:12768 \nPack 1 : 2:32768 \n", Run(0, "list.txt"));
+
+            // Odd lengths are padded when written: 16384 + 16386 bytes do not fit one bank.
+            Wav("odd1.wav", 16383);
+            Wav("odd2.wav", 16385);
+            List("odd1.wav", "odd2.wav");
+            Assert.EndsWith("Pack 0 : 0:16383 \nPack 1 : 1:16385 \n", Run(0, "list.txt"));
 
             foreach (string written in Directory.GetFiles(dir, "mucom88mdz_pcm*"))
             {
@@ -108,20 +114,20 @@ namespace MubPack.Tests
             Wav("big.wav", 32769);
             List("a.wav", "big.wav");
 
-            Assert.Equal("Num:1\na.wav\nbig.wav\nbig.wavのサイズが0x8000を超えています。\n", Run("list.txt"));
+            Assert.Equal("Num:1\na.wav\nbig.wav\nbig.wavのサイズが0x8000を超えています。\n", Run(1, "list.txt"));
             AssertNothingWritten();
         }
 
         [Fact]
         public void StopsOnWrongArgumentsMissingListOrMissingWav()
         {
-            Assert.Equal("Num:0\n", Run());
+            Assert.Equal("Num:0\n", Run(1));
 
-            Assert.Equal("Num:1\nファイルが存在しません\n", Run("nolist.txt"));
+            Assert.Equal("Num:1\nファイルが存在しません\n", Run(1, "nolist.txt"));
 
             Wav("a.wav", 10);
             List("a.wav", "gone.wav");
-            Assert.Equal("Num:1\na.wav\ngone.wav\ngone.wavが存在しません\n", Run("list.txt"));
+            Assert.Equal("Num:1\na.wav\ngone.wav\ngone.wavが存在しません\n", Run(1, "list.txt"));
 
             AssertNothingWritten();
         }
