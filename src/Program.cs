@@ -58,7 +58,7 @@ namespace MubPack
 
                     // The limit applies to the sample data only, without the 44-byte WAV header. A
                     // file of exactly 32768 + 44 bytes still passes.
-                    if((fi.Length - 44) > 32768)
+                    if((fi.Length - WAV_HEADER_LENGTH) > 32768)
                     {
                         Console.WriteLine("{0}のサイズが0x8000を超えています。", mubfiles[i]);
                         Environment.Exit(1);
@@ -89,7 +89,7 @@ namespace MubPack
             // tables rely on that to line up with the enum.
             for (int i = 0; i < mubfiles.Count; i++)
             {
-                if(remine_size +(mubfile_size[i] - 44) > 32768)
+                if(remine_size +(mubfile_size[i] - WAV_HEADER_LENGTH) > 32768)
                 {
                     packs_id.Add(new List<int>());
                     packsindex++;
@@ -97,7 +97,7 @@ namespace MubPack
                 }
 
                 packs_id[packsindex].Add(i);
-                remine_size += ((mubfile_size[i] - 44 + 1) / 2 * 2);
+                remine_size += ((mubfile_size[i] - WAV_HEADER_LENGTH + 1) / 2 * 2);
             }
 
             for (int j = 0; j < packs_id.Count; j++)
@@ -106,7 +106,7 @@ namespace MubPack
 
                 for (int i = 0; i < packs_id[j].Count; i++)
                 {
-                    Console.Write(" {0}:{1} ", packs_id[j][i], (mubfile_size[packs_id[j][i]] - 44));
+                    Console.Write(" {0}:{1} ", packs_id[j][i], (mubfile_size[packs_id[j][i]] - WAV_HEADER_LENGTH));
                 }
                 Console.WriteLine("");
             }
