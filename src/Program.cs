@@ -202,7 +202,7 @@ namespace MubPack
                 filestr = filestr.Substring(0, filestr.IndexOf("."));
 
                 filestr = filestr.ToUpper();
-                fh.Write("\tPCM_ID_{0},\n", filestr.ToString());
+                fh.Write("\tPCM_ID_{0},\n", filestr);
             }
 
             fh.Write("\tPCM_ID_NUM\n");
@@ -245,7 +245,7 @@ namespace MubPack
 
                 // Declares the label emitted in the .s file. The array length counts data bytes
                 // without the header.
-                fc.Write("extern const u8 Pcm_{0}[0x{1:x4}];\n", filestr.ToString() , mubsize-WAV_HEADER_LENGTH);
+                fc.Write("extern const u8 Pcm_{0}[0x{1:x4}];\n", filestr , mubsize-WAV_HEADER_LENGTH);
 
                 fs.Dispose();
             }
@@ -311,8 +311,8 @@ namespace MubPack
             // ファイル名の生成(アンダーバー無いと怒られる)
             filestr = filestr.Substring(0, filestr.IndexOf("."));
 
-            fs.Write("\t.global Pcm_{0}\n", filestr.ToString());
-            fs.Write("Pcm_{0}:\n", filestr.ToString());
+            fs.Write("\t.global Pcm_{0}\n", filestr);
+            fs.Write("Pcm_{0}:\n", filestr);
 
             // Output starts right after the WAV header and ends when dp reaches buflen.
             int dp = WAV_HEADER_LENGTH ; // 0x2c値はWAVレイアウト
@@ -375,10 +375,10 @@ namespace MubPack
         /// </summary>
         private static void ParseListFile(string[] args)
         {
-            string path = args[0].ToString();
+            string path = args[0];
             if(File.Exists(path))
             {
-                var sr = new System.IO.StreamReader(path, System.Text.Encoding.GetEncoding("utf-8"));
+                var sr = new StreamReader(path, Encoding.GetEncoding("utf-8"));
 
                 while (sr.Peek() != -1)
                 {
@@ -387,7 +387,7 @@ namespace MubPack
 
                 sr.Close();
 
-                for (int i = 0; i < Enumerable.Count(mubfiles); i++)
+                for (int i = 0; i < mubfiles.Count; i++)
                 {
                     Console.WriteLine(mubfiles[i]);
                 }
